@@ -187,7 +187,7 @@ class Installer {
     // The trailing backslash makes the check below reject a sibling folder such as "QR Order2".
     // With Dir "C:\Program Files\QR Order", an entry "../x.dll" resolves outside the prefix and
     // the package is reported as damaged.
-    string prefix = Path.GetFullPath(Dir).TrimEnd('\\') + "\\";
+    string prefix = Path.GetFullPath(Dir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
     List<string> rels = new List<string>();
     // Every extracted temp is recorded, so the finally can delete them if extraction or the swap
     // throws. After a successful Apply the list is cleared and the finally deletes nothing.
@@ -231,7 +231,7 @@ class Installer {
 
     // Not "QR Order Admin": that is Windows' own name for the IIS Manager
     // tool, which is already here on many computers
-    Directory.CreateDirectory(SetupSystem.StartMenu);
+    Directory.CreateDirectory(SetupSystem.StartMenu.Length > 0 ? SetupSystem.StartMenu : ".");
     // Old names that only lead to error pages.
     string[] stale = new string[] { "QR Order.url", "QR Order Board (kitchen printing).lnk" };
     foreach (string old in stale) {

@@ -66,7 +66,7 @@ namespace QROrderSetup
         /// </summary>
         public static string Self
         {
-            get { return Process.GetCurrentProcess().MainModule.FileName; }
+            get { return Assembly.GetEntryAssembly().Location; }
         }
 
         public static Version Mine { get { return Assembly.GetExecutingAssembly().GetName().Version; } }
@@ -274,7 +274,7 @@ namespace QROrderSetup
         {
             // The prefix ends in a backslash, so C:\Program Files\QR Order2\x.exe does not count
             // as inside C:\Program Files\QR Order.
-            string p = Path.GetFullPath(dir).TrimEnd('\\') + "\\";
+            string p = Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             // Setup itself is skipped, as is any Uninstall.exe in the folder, so callers never
             // close either.
             int me = Process.GetCurrentProcess().Id;

@@ -199,7 +199,7 @@ static class Swap {
     string prefix = Path.GetFullPath(dir).TrimEnd('\\') + "\\";
     string[] roots = new string[] { "app", "server", "installer", "runtime", "licenses" };
     foreach (string root in roots) {
-      string folder = Path.Combine(dir, root);
+      string folder = Path.Combine(Path.GetFullPath(dir), root);
       if (!Directory.Exists(folder)) continue;
       foreach (string f in Directory.GetFiles(folder, "*", SearchOption.AllDirectories)) {
         string rel = f.Substring(prefix.Length).Replace('\\', '/');
