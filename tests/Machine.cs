@@ -33,6 +33,15 @@ static class Machine {
     Directory.CreateDirectory(Dir);
   }
 
+  // The stand-in tools under their Windows names, as stubs/start puts them in the machine folder.
+  public static void Tools() {
+    string tools = Path.Combine(Root, "stubs", "tools") + "/";
+    Directory.CreateDirectory(Path.Combine(Dir, "WindowsPowerShell", "v1.0"));
+    Run("cp", tools + "sc.exe", tools + "icacls.exe", Dir);
+    Run("cp", tools + "powershell.exe", Dir + "/WindowsPowerShell/v1.0/");
+    Run("ln", "-s", "WindowsPowerShell/v1.0/powershell.exe", Dir + "/WindowsPowerShell\\v1.0\\powershell.exe");
+  }
+
   // A value of a registry key as Mono keeps it on disk, or null.
   public static string Reg(string key, string name) {
     string f = Path.Combine(Registry, key, "values.xml");
