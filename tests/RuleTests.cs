@@ -94,6 +94,7 @@ public class RuleTests {
       Assert.Contains("updater: its start type is back", log.ToString());
     } finally {
       Environment.CurrentDirectory = was;
+      Registry.LocalMachine.DeleteSubKeyTree(key);
     }
   }
 }
