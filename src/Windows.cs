@@ -80,6 +80,8 @@ class SetupForm : Window {
       Page(Strings.Translate("LangHead"), Strings.Translate("LangText"), "Next");
     };
     Controls.AddRange(new Control[] { langs, step, bar });
+    // Under the text, which would otherwise cover them.
+    Body.SendToBack();
     Cancel.Text = Strings.Translate("Cancel");
     Cancel.Click += delegate {
       if (MessageBox.Show(Strings.Translate("StopAsk"), Text, MessageBoxButtons.YesNo) == DialogResult.Yes) inst.Cancel = true;
