@@ -1,10 +1,10 @@
 /*
  * Appends text to a log file by reaching it one path component at a time with NtCreateFile, each
  * component opened relative to the handle before it, without following reparse points. Open checks
- * each object it opens and returns either a handle or a reason. Append chains Open over the root,
- * its subfolders and the file, writes once, and returns null or that reason. Write tries
- * data\logs\setup.log, then a temp file, then a temp file with a random suffix, and reports
- * failures as strings rather than exceptions.
+ * each object it opens and returns either a handle or a reason. Append chains Open over the drive,
+ * each folder down to the root, its subfolders and the file, writes once, and returns null or that
+ * reason. Write tries data\logs\setup.log, then a temp file, then a temp file with a random suffix,
+ * and reports failures as strings rather than exceptions.
  */
 using System;
 using System.Collections.Generic;
@@ -89,7 +89,7 @@ namespace QROrderSetup
                 // AddRef keeps the parent handle from being closed while its raw value serves as
                 // RootDirectory; finally releases it.
                 if (parent != null) parent.DangerousAddRef(ref added);
-                // The root is named in \??\ form; every later component is
+                // The drive is named in \??\ form; every later component is
                 // opened relative to the handle before it.
                 string full = parent == null ? @"\??\" + name : name;
                 pName = Marshal.StringToHGlobalUni(full);
@@ -154,11 +154,20 @@ namespace QROrderSetup
                 // C:\ rather than C:.
                 string full = Path.GetFullPath(root).TrimEnd('\\');
                 if (full.EndsWith(":")) full += "\\";
-                // The root is created only when createRoot is set; the parts and the file are
-                // created whenever absent.
-                SafeFileHandle at = Open(null, full, true, createRoot, out string why);
+                // The drive is opened by name and every folder below it as itself, so a link on an
+                // ancestor of root is refused too. The root is created only when createRoot is
+                // set; the parts and the file are created whenever absent.
+                string top = Path.GetPathRoot(full);
+                SafeFileHandle at = Open(null, top, true, false, out string why);
                 if (at == null) return why;
                 opened.Add(at);
+                string[] below = full.Substring(top.Length).Split(new[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries);
+                for (int i = 0; i < below.Length; i++)
+                {
+                    at = Open(at, below[i], true, createRoot && i == below.Length - 1, out why);
+                    if (at == null) return why;
+                    opened.Add(at);
+                }
                 foreach (string p in parts)
                 {
                     at = Open(at, p, true, true, out why);

@@ -115,7 +115,7 @@ public class JobTests {
   }
 
   // SafeLog opens each part of the path without following a link: a linked logs folder is
-  // refused and the log goes to the temp folder, saying why.
+  // refused and the log goes to the temp folder, saying why, unless a link leads there too.
   [Fact]
   public void LogIsNotWrittenThroughALinkedLogsFolder() {
     string elsewhere = Path.Combine(Machine.Dir, "elsewhere");
@@ -127,6 +127,14 @@ public class JobTests {
     Installed();
     Assert.Empty(Directory.GetFileSystemEntries(elsewhere));
     Assert.StartsWith("\uFEFFsetup log NOT written into " + Machine.Data + "/logs\\setup.log: logs is a link", File.ReadAllText(temp, new System.Text.UTF8Encoding(false)));
+
+    // A link on an ancestor folder of the temp root is refused as well.
+    Process.Start("ln", "-s elsewhere \"" + Machine.Dir + "/linked\"").WaitForExit();
+    Directory.CreateDirectory(Path.Combine(elsewhere, "tmp"));
+    string tmp = System.Environment.GetEnvironmentVariable("TMPDIR");
+    System.Environment.SetEnvironmentVariable("TMPDIR", Path.Combine(Machine.Dir, "linked", "tmp"));
+    try { Installed(); } finally { System.Environment.SetEnvironmentVariable("TMPDIR", tmp); }
+    Assert.Empty(Directory.GetFiles(elsewhere, "*", SearchOption.AllDirectories));
   }
 
   // The running desktop app is found by its image path (QueryFullProcessImageName) and closed.
