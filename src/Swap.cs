@@ -129,10 +129,17 @@ static class Swap {
     string journal = Path.Combine(dir, Journal);
     string commit = Path.Combine(dir, Commit);
     StringBuilder plan = new StringBuilder();
-    foreach (string rel in rels)
+    // An old copy that an earlier Finish could not delete goes before the journal names its file,
+    // so Back never takes it for the one this attempt moves aside; File.Move also needs its name
+    // free.
+    foreach (string rel in rels) {
+      Del(At(dir, rel) + Old);
       plan.Append(File.Exists(At(dir, rel)) ? "R\t" : "N\t").Append(rel).Append('\n');
-    foreach (string rel in stale)
+    }
+    foreach (string rel in stale) {
+      Del(At(dir, rel) + Old);
       plan.Append("R\t").Append(rel).Append('\n');
+    }
     byte[] data = new UTF8Encoding(false).GetBytes(plan.ToString());
     // The journal is the resume point before everything else happens.
     using (FileStream f = new FileStream(journal, FileMode.Create, FileAccess.Write, FileShare.None)) {
@@ -145,9 +152,6 @@ static class Swap {
         string old = full + Old;
         string tmp = full + Tmp;
         if (File.Exists(full)) {
-          // File.Move fails when the target exists, so an old copy that Finish once could not
-          // delete is removed first.
-          Del(old);
           // A locked file never partially renames anything: the move is
           // simply retried.
           Try(delegate () {
@@ -163,7 +167,6 @@ static class Swap {
       foreach (string rel in stale) {
         string full = At(dir, rel);
         string old = full + Old;
-        Del(old);
         Try(delegate () {
           File.Move(full, old);
         });

@@ -1,6 +1,6 @@
 /*
  * The rules that the jobs rest on, called in this process: the package checks of Payload, the
- * resumed swap of Swap.Recover, the start language of Strings and the updater hold of UpdaterHold.
+ * swap of Swap.Apply and Swap.Recover, the start language of Strings and the updater hold of UpdaterHold.
  */
 using System;
 using System.Collections.Generic;
@@ -41,7 +41,7 @@ public class RuleTests {
   }
 
   [Fact]
-  public void SwapRecoverPutsBackAnUncommittedUpdateAndFinishesACommittedOne() {
+  public void SwapPutsBackAFailedOrUncommittedUpdateAndFinishesACommittedOne() {
     string dir = Machine.Dir;
     File.WriteAllText(Path.Combine(dir, "a.txt"), "new");
     File.WriteAllText(Path.Combine(dir, "a.txt" + Swap.Old), "old");
@@ -59,6 +59,15 @@ public class RuleTests {
     Swap.Recover(dir, log);
     Assert.Equal(new[] { Path.Combine(dir, "a.txt") }, Directory.GetFiles(dir));
     Assert.Contains("finished", log.ToString());
+
+    // Apply fails on b.txt, whose new copy is missing, before it reaches a.txt: the current a.txt
+    // stays, not the older copy that an earlier Finish left behind.
+    File.WriteAllText(Path.Combine(dir, "a.txt"), "current");
+    File.WriteAllText(Path.Combine(dir, "a.txt" + Swap.Old), "older");
+    File.WriteAllText(Path.Combine(dir, "a.txt" + Swap.Tmp), "new");
+    Assert.ThrowsAny<IOException>(() => Swap.Apply(dir, new List<string> { "b.txt", "a.txt" }, new List<string>(), log));
+    Assert.Equal("current", File.ReadAllText(Path.Combine(dir, "a.txt")));
+    Assert.Equal(new[] { Path.Combine(dir, "a.txt") }, Directory.GetFiles(dir));
   }
 
   [Fact]
