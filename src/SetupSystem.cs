@@ -220,9 +220,9 @@ namespace QROrderSetup
 
         public static void StopService(string name, StringBuilder log)
         {
-            // Reading Status for a name that is not installed throws InvalidOperationException,
-            // which passes silently; a 30 s wait that runs out lands in the general catch and is
-            // logged.
+            // Reading Status for a name that is not installed throws InvalidOperationException
+            // (error 1060), which passes silently; a stop that is refused or a 30 s wait that runs
+            // out lands in the general catch and is logged.
             try
             {
                 using (var svc = new ServiceController(name))
@@ -233,7 +233,8 @@ namespace QROrderSetup
                     log.AppendLine("stopped service " + name);
                 }
             }
-            catch (InvalidOperationException) { /* not installed -- nothing to stop */ }
+            catch (InvalidOperationException ex)
+                when ((ex.InnerException as System.ComponentModel.Win32Exception)?.NativeErrorCode == 1060) { /* not installed -- nothing to stop */ }
             catch (Exception ex) { log.AppendLine("stopping " + name + ": " + ex.Message); }
         }
 
@@ -428,11 +429,13 @@ namespace QROrderSetup
             code = 5;
             try
             {
-                var p = Process.Start(new ProcessStartInfo(Self, args) { Verb = "runas", UseShellExecute = true });
-                // With wait false or a null process, 0 only means the start was accepted, not that
-                // the child succeeded.
-                if (wait && p != null) { p.WaitForExit(); code = p.ExitCode; }
-                else code = 0;
+                using (var p = Process.Start(new ProcessStartInfo(Self, args) { Verb = "runas", UseShellExecute = true }))
+                {
+                    // With wait false or a null process, 0 only means the start was accepted, not
+                    // that the child succeeded.
+                    if (wait && p != null) { p.WaitForExit(); code = p.ExitCode; }
+                    else code = 0;
+                }
             }
             catch (System.ComponentModel.Win32Exception) { code = 5; }
         }
