@@ -1,6 +1,7 @@
 /*
  * The rules that the jobs rest on, called in this process: the package checks of Payload, the
- * swap of Swap.Apply and Swap.Recover, the start language of Strings and the updater hold of UpdaterHold.
+ * swap of Swap.Apply and Swap.Recover, the start language of Strings and the updater hold of
+ * UpdaterHold.
  */
 using System;
 using System.Collections.Generic;
