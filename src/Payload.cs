@@ -34,28 +34,28 @@ namespace QROrderSetup
 
         public static List<Entry> Read(string exe)                  // [entries][index][int64 len][int64 start][QROSETP1]
         {
-            var a = new List<Entry>();
+            var entries = new List<Entry>();
             using (var f = new FileStream(exe, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
                 bool signedFile;
                 long end = End(f, out signedFile);              // the container ends before a certificate
                 // With no room for a trailer, an unsigned file is taken to carry no payload and
                 // gives an empty list, while a signed one is reported as damaged.
-                if (end < 24) { if (signedFile) throw new Exception(Strings.Translate("Damaged")); return a; }
+                if (end < 24) { if (signedFile) throw new Exception(Strings.Translate("Damaged")); return entries; }
                 var tail = new byte[24];
                 f.Seek(end - 24, SeekOrigin.Begin); ReadAll(f, tail, 24);
                 // A missing marker is handled the same way: an empty list when unsigned, damaged
                 // when signed.
-                if (Encoding.ASCII.GetString(tail, 16, 8) != Magic) { if (signedFile) throw new Exception(Strings.Translate("Damaged")); return a; }
+                if (Encoding.ASCII.GetString(tail, 16, 8) != Magic) { if (signedFile) throw new Exception(Strings.Translate("Damaged")); return entries; }
                 long idxLen = BitConverter.ToInt64(tail, 0), start = BitConverter.ToInt64(tail, 8);
                 // The index must be 1 byte to 16 MiB (16L << 20 is 16,777,216) and, together with
                 // the trailer, fit after start within end, which keeps the array allocation and
                 // the seek below in range.
                 if (idxLen <= 0 || idxLen > 16L << 20 || start <= 0 || start + idxLen + 24 > end) throw new Exception(Strings.Translate("Damaged"));
-                var json = new byte[idxLen];
-                f.Seek(end - 24 - idxLen, SeekOrigin.Begin); ReadAll(f, json, (int)idxLen);
+                var index = new byte[idxLen];
+                f.Seek(end - 24 - idxLen, SeekOrigin.Begin); ReadAll(f, index, (int)idxLen);
                 long at = start;
-                foreach (var line in Encoding.UTF8.GetString(json).Split('\n'))
+                foreach (var line in Encoding.UTF8.GetString(index).Split('\n'))
                 {
                     if (line.Length == 0) continue;
                     var parts = line.Split('\t');
@@ -65,13 +65,13 @@ namespace QROrderSetup
                     // is treated as damaged.
                     if (e.Path.Contains("..") || Path.IsPathRooted(e.Path)) throw new Exception(Strings.Translate("Damaged"));
                     at += e.Stored;
-                    a.Add(e);
+                    entries.Add(e);
                 }
                 // Example: start 1000 with entries of 300 and 200 stored bytes leaves at at 1500,
                 // so with a 100-byte index end must be 1624; any gap or overlap is rejected.
                 if (at + idxLen + 24 != end) throw new Exception(Strings.Translate("Damaged"));  // entries and index must fill the payload exactly
             }
-            return a;
+            return entries;
         }
 
         // Where the payload ends. An Authenticode signature is appended after the container,
@@ -174,7 +174,7 @@ namespace QROrderSetup
             /// Asks for at most the remaining count and subtracts what the underlying stream
             /// actually returned; once left reaches 0 it reports end of data.
             /// </summary>
-            public override int Read(byte[] b, int o, int n) { if (left <= 0) return 0; int r = s.Read(b, o, (int)Math.Min((long)n, left)); left -= r; return r; }
+            public override int Read(byte[] b, int o, int n) { if (left <= 0) return 0; int r = s.Read(b, o, (int)Math.Min(n, left)); left -= r; return r; }
             public override bool CanRead { get { return true; } }
             public override bool CanSeek { get { return false; } }
             public override bool CanWrite { get { return false; } }
