@@ -23,7 +23,7 @@ class Installer {
   /// installer, and its UninstallString also makes Steps remove that installer.
   /// </summary>
   const string Uninst = "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\QR Order";
-  const string Uninst2 = "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\{AA703727-37D9-4865-A052-4FF3C9FCD66C}_is1";
+  const string EarlierUninst = "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\{AA703727-37D9-4865-A052-4FF3C9FCD66C}_is1";
 
   public string Dir = SetupSystem.AppDir;
   public string Data = SetupSystem.DataDir;
@@ -65,7 +65,7 @@ class Installer {
   // What is installed already: what shows under Apps & features.
   public static string InstalledVersion() {
     string v = SetupSystem.RegValue(Uninst, "DisplayVersion");
-    return v ?? SetupSystem.RegValue(Uninst2, "DisplayVersion");
+    return v ?? SetupSystem.RegValue(EarlierUninst, "DisplayVersion");
   }
 
   // The machines this build does not run on. 64 bit Windows 10 1809 or newer.
@@ -134,7 +134,7 @@ class Installer {
     if (entries.Count == 0) throw new Exception(Strings.Translate("Damaged"));
     Log.AppendLine("QR Order Setup " + SetupSystem.VersionText + " " + DateTime.Now.ToString("s") + ", " + entries.Count + " files, into " + Dir);
 
-    string oldUninst = SetupSystem.RegValue(Uninst2, "UninstallString");
+    string oldUninst = SetupSystem.RegValue(EarlierUninst, "UninstallString");
     if (oldUninst != null) {
       Say(Strings.Translate("OldSetup"), 0);
       // The stored command may be quoted, so whitespace and quotes are trimmed before the file
@@ -148,7 +148,7 @@ class Installer {
         int code = SetupSystem.Run(path, "/VERYSILENT /SUPPRESSMSGBOXES /NORESTART", 300000, Log);
         // Up to 60 one-second polls until that installer's registry entry is gone. Running out of
         // time is not an error here; only a non-zero exit code is.
-        for (int w = 0; w < 60 && SetupSystem.RegValue(Uninst2, "UninstallString") != null; w++) Thread.Sleep(1000);
+        for (int w = 0; w < 60 && SetupSystem.RegValue(EarlierUninst, "UninstallString") != null; w++) Thread.Sleep(1000);
         if (code != 0) throw new Exception("the earlier setup's uninstaller ended with code " + code);
 
         // ...and its folder last of all. It can still hold leftovers the
@@ -220,13 +220,13 @@ class Installer {
     Say(Strings.Translate("Service"), 0.85);
     StringBuilder svcOut = new StringBuilder();
     // Port 0 is passed in, and the port actually used is read back from the script's output.
-    int code2 = SetupSystem.RunPowerShell(Path.Combine(Dir, "installer", "service.ps1"),
+    int serviceCode = SetupSystem.RunPowerShell(Path.Combine(Dir, "installer", "service.ps1"),
       "install -AppDir \"" + Dir + "\" -DataDir \"" + Data + "\" -Port 0", svcOut);
     Log.Append(svcOut);
     Match m = Regex.Match(svcOut.ToString(), "PORT=(\\d{4,5})");
     // A zero exit code without a "PORT=" line of 4 or 5 digits still fails the install; the first
     // match wins.
-    if (code2 != 0 || !m.Success) throw new Exception(Strings.Translate("Failed") + " (service.ps1 " + code2 + ")");
+    if (serviceCode != 0 || !m.Success) throw new Exception(Strings.Translate("Failed") + " (service.ps1 " + serviceCode + ")");
     Port = int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture);
 
     // Not "QR Order Admin": that is Windows' own name for the IIS Manager
