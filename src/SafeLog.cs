@@ -53,14 +53,14 @@ namespace QROrderSetup
             out IO_STATUS_BLOCK io, IntPtr allocation, uint attributes, uint share, uint disposition,
             uint options, IntPtr ea, uint eaLength);
 
+        /// <summary>
+        /// Mirrors the Win32 by-handle file information layout field for field; only
+        /// Attributes, SizeHigh, SizeLow and Links are read here.
+        /// </summary>
         [StructLayout(LayoutKind.Sequential)]
         private struct FILE_INFO
         {
-            /// <summary>
-            /// Mirrors the Win32 by-handle file information layout field for field; only
-            /// Attributes, SizeHigh, SizeLow and Links are read here.
-            /// </summary>
-            public uint Attributes; public uint C1, C2, A1, A2, W1, W2, Volume;
+            public uint Attributes; public uint CreatedLow, CreatedHigh, AccessedLow, AccessedHigh, WrittenLow, WrittenHigh, Volume;
             public uint SizeHigh, SizeLow, Links, IndexHigh, IndexLow;
         }
         [DllImport("kernel32.dll", SetLastError = true)]
@@ -72,7 +72,7 @@ namespace QROrderSetup
             ReadAttributes = 0x0080, Synchronize = 0x00100000, ShareRead = 0x1, ShareWrite = 0x2,
             OpenOnly = 0x1, OpenIf = 0x3, DirectoryFile = 0x1, SyncIo = 0x20,
             NonDirectoryFile = 0x40, OpenReparsePoint = 0x00200000;
-        private const uint ReparseAttribute = 0x0400;
+        private const uint ReparseAttribute = 0x0400, CaseInsensitive = 0x40;
 
         /// <summary>
         /// Opens name relative to parent, or as an absolute path when parent is null, so that a
@@ -107,7 +107,7 @@ namespace QROrderSetup
                 {
                     Length = Marshal.SizeOf(typeof(OBJECT_ATTRIBUTES)),
                     RootDirectory = parent == null ? IntPtr.Zero : parent.DangerousGetHandle(),
-                    ObjectName = pOa, Attributes = NonDirectoryFile, // OBJ_CASE_INSENSITIVE
+                    ObjectName = pOa, Attributes = CaseInsensitive, // OBJ_CASE_INSENSITIVE
                 };
                 IntPtr h; IO_STATUS_BLOCK io;
                 // Directories get list and traverse rights and share read and write; the file gets
@@ -117,7 +117,7 @@ namespace QROrderSetup
                 int st = NtCreateFile(out h, Synchronize | ReadAttributes
                         | (dir ? ListDir | Traverse : AppendData),
                     ref oa, out io, IntPtr.Zero, ReadAttributes,
-                    dir ? ShareRead | ShareWrite : ShareRead, (uint)(dir ? (create ? OpenIf : OpenOnly) : (create ? OpenIf : OpenOnly)),
+                    dir ? ShareRead | ShareWrite : ShareRead, create ? OpenIf : OpenOnly,
                     (dir ? DirectoryFile : NonDirectoryFile) | SyncIo | OpenReparsePoint, IntPtr.Zero, 0);
                 // Negative NTSTATUS values are errors, such as a file standing where a directory
                 // is expected.
