@@ -79,7 +79,7 @@ namespace QROrderSetup
         /// </summary>
         public static string AppDir { get { return Path.Combine(ProgramFiles, "QR Order"); } }
         public static string DataDir { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "QR Order"); } }
-        public static string StartMenu { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms)); } }
+        public static string StartMenu { get { return Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms); } }
         public static string CommonDesktop { get { return Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory); } }
 
         /// <summary>
@@ -238,10 +238,6 @@ namespace QROrderSetup
             catch (Exception ex) { log.AppendLine("stopping " + name + ": " + ex.Message); }
         }
 
-        /// <summary>
-        /// Processes running out of our folder, matched on each process's
-        /// executable path.
-        /// </summary>
         [System.Runtime.InteropServices.DllImport("kernel32.dll", SetLastError = true)]
         private static extern IntPtr OpenProcess(int access, bool inherit, int pid);
         [System.Runtime.InteropServices.DllImport("kernel32.dll", SetLastError = true, CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
@@ -271,6 +267,10 @@ namespace QROrderSetup
             finally { if (h != IntPtr.Zero) CloseHandle(h); }
         }
 
+        /// <summary>
+        /// Processes running out of our folder, matched on each process's
+        /// executable path.
+        /// </summary>
         public static List<Process> AppProcesses(string dir)
         {
             // The prefix ends in a backslash, so C:\Program Files\QR Order2\x.exe does not count
@@ -333,10 +333,10 @@ namespace QROrderSetup
             // below.
             for (int i = 0; i < 60; i++)
             {
-            // Up to 30 s for the rest to exit; whatever is left is then ended by pid.
-            left = AppProcesses(dir);
-            if (left.Count == 0) return;
-            System.Threading.Thread.Sleep(500);
+                // Up to 30 s for the rest to exit; whatever is left is then ended by pid.
+                left = AppProcesses(dir);
+                if (left.Count == 0) return;
+                System.Threading.Thread.Sleep(500);
             }
             foreach (var pr in left)
                 try
@@ -371,8 +371,10 @@ namespace QROrderSetup
                 try
                 {
                     if (dir ? Directory.Exists(path) : File.Exists(path))
-                        (dir ? (Action)(() => Directory.Delete(path, false))
-                             : () => { File.SetAttributes(path, FileAttributes.Normal); File.Delete(path); })();
+                    {
+                        if (dir) Directory.Delete(path, false);
+                        else { File.SetAttributes(path, FileAttributes.Normal); File.Delete(path); }
+                    }
                     return true;
                 }
                 catch (IOException) { /* held for a moment */ }
