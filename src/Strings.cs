@@ -1,7 +1,7 @@
 /*
  * Serves every text the setup shows, in the language held in the static Lang field. StartLang and
  * Pick settle that language from a command-line value or, on an uninstall, from a language chosen
- * earlier; Rtl then reads it for layout direction. Translate looks a key up in D, takes German
+ * earlier; Rtl then reads it for layout direction. Translate looks a key up in Texts, takes German
  * from DE when Lang is "de", otherwise takes the column matching Lang's position in LANGS with
  * English as the fallback, and calls string.Format only when arguments are passed. Because Lang is
  * shared static state, texts built elsewhere, such as Payload's damage messages, follow whatever
@@ -12,7 +12,7 @@ using System.Collections.Generic;
 
 namespace QROrderSetup
 {
-    // The setup's texts in its four languages. D holds English, Arabic and Persian in the
+    // The setup's texts in its four languages. Texts holds English, Arabic and Persian in the
     // order of LANGS; DE holds the German texts. An unknown key comes back as itself, and an
     // unknown or empty language behaves like English.
     //
@@ -20,10 +20,10 @@ namespace QROrderSetup
     internal static class Strings
     {
         /// <summary>
-        /// The position in this array is the column index into D's arrays: en 0, ar 1, fa 2, and
-        /// NAMES runs parallel to it. "de" sits at 3, past the end of every D array, so German
-        /// never reads D by index and depends on DE instead. A language added to D has to take the
-        /// matching position here.
+        /// The position in this array is the column index into Texts' arrays: en 0, ar 1, fa 2,
+        /// and NAMES runs parallel to it. "de" sits at 3, past the end of every Texts array, so
+        /// German never reads Texts by index and depends on DE instead. A language added to Texts
+        /// has to take the matching position here.
         /// </summary>
         public static readonly string[] LANGS = { "en", "ar", "fa", "de" };
         /// <summary>
@@ -56,10 +56,10 @@ namespace QROrderSetup
         public static string Translate(string key, params object[] a)
         {
             string[] l;
-            // A key missing from D comes back unchanged and unformatted, so a misspelled key
+            // A key missing from Texts comes back unchanged and unformatted, so a misspelled key
             // appears on screen as the key itself instead of failing. A key present only in DE is
             // never found.
-            if (!D.TryGetValue(key, out l)) return key;
+            if (!Texts.TryGetValue(key, out l)) return key;
             // -1 for a language not in LANGS, which the next line turns into the English column.
             int i = Array.IndexOf(LANGS, Lang);
             // German is tried first: when Lang is "de" and DE has the key, its text wins.
@@ -74,10 +74,10 @@ namespace QROrderSetup
         }
 
         /// <summary>
-        /// Lists only D's keys. German texts use the same keys, and a key that existed only in DE
-        /// would not appear here.
+        /// Lists only Texts' keys. German texts use the same keys, and a key that existed only in
+        /// DE would not appear here.
         /// </summary>
-        public static IEnumerable<string> Keys { get { return D.Keys; } }
+        public static IEnumerable<string> Keys { get { return Texts.Keys; } }
 
         // An unknown language is English, never a crash.
         public static string Pick(string l)
@@ -116,7 +116,7 @@ namespace QROrderSetup
         /// ampersand in a button text marks the Windows Forms access key, which is why it sits
         /// inside the words of each language. Line breaks are written as \r\n.
         /// </summary>
-        private static readonly Dictionary<string, string[]> D = new Dictionary<string, string[]> {
+        private static readonly Dictionary<string, string[]> Texts = new Dictionary<string, string[]> {
             // The window titles
             { "Title"   , new string[]{ "QR Order Setup", "إعداد QR Order", "نصب‌کنندهٔ QR Order" } },
             { "UnTitle" , new string[]{ "Uninstall QR Order", "إزالة QR Order", "حذف QR Order" } },
@@ -221,7 +221,7 @@ namespace QROrderSetup
             { "UnFailed"  , new string[]{ "Uninstall did not finish: {0}", "لم تكتمل الإزالة: {0}", "حذف کامل نشد: {0}" } }
         };
 
-        // The German texts, by the same keys as D.
+        // The German texts, by the same keys as Texts.
         private static readonly Dictionary<string, string> DE = new Dictionary<string, string> {
             { "Title"   , "Installation von QR Order" },
             { "UnTitle" , "QR Order deinstallieren" },
