@@ -150,7 +150,7 @@ namespace QROrderSetup
                 }
 
                 var owners = Owners();
-                int n0 = noted.Count;
+                int notedBefore = noted.Count;
                 foreach (var p in windows)
                 {
                     string sid;
@@ -168,7 +168,7 @@ namespace QROrderSetup
                     return;
                 }
                 // Nothing new came out of the rescan: the note already written stands.
-                if (n0 > 0 && noted.Count == n0) return;
+                if (notedBefore > 0 && noted.Count == notedBefore) return;
                 // Created with its protections (owner, DACL, inheritance) in
                 // one operation.
                 if (!Directory.Exists(folder))

@@ -58,7 +58,7 @@ static class UpdaterHold {
   public static Action Stop = delegate {
     using (ServiceController s = new ServiceController(Id)) s.Stop();
   };
-  public static Action<int> Pause = new Action<int>(Thread.Sleep);
+  public static Action<int> Pause = Thread.Sleep;
 
   /// <summary>
   /// Stays -1 until Begin reads it. End restores only 2 or 3, so a service that was absent or
