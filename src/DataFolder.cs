@@ -6,6 +6,7 @@
  * folder is gone.
  */
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Text;
 
@@ -39,7 +40,7 @@ static class DataFolder {
     DirectoryInfo root = new DirectoryInfo(dir);
     // The root is checked first, so a data folder that is itself a link is kept untouched.
     if (IsLink(root)) return root.FullName;
-    System.Collections.Generic.Stack<DirectoryInfo> rest = new System.Collections.Generic.Stack<DirectoryInfo>();
+    Stack<DirectoryInfo> rest = new Stack<DirectoryInfo>();
     rest.Push(root);
     while (rest.Count > 0) {
       foreach (FileSystemInfo f in rest.Pop().GetFileSystemInfos()) {

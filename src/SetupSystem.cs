@@ -10,14 +10,19 @@
  */
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.ServiceProcess;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Microsoft.Win32;
 
 namespace QROrderSetup
 {
@@ -53,8 +58,7 @@ namespace QROrderSetup
             if (!Directory.Exists(dir)) return r.ToArray();
             // Anchored at both ends with exactly three digits, so unins000.exe and UNINS012.DAT
             // match while unins1.exe, unins0000.exe or myunins000.exe do not.
-            var pat = new System.Text.RegularExpressions.Regex(
-                @"^unins\d{3}\.(exe|dat|msg)$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            var pat = new Regex(@"^unins\d{3}\.(exe|dat|msg)$", RegexOptions.IgnoreCase);
             // Only the folder's top level is scanned; subfolders are not searched.
             foreach (var f in Directory.GetFiles(dir))
                 if (pat.IsMatch(Path.GetFileName(f))) r.Add(f);
@@ -95,9 +99,9 @@ namespace QROrderSetup
         /// Each read opens a new handle on the 64-bit registry view, so the uninstall keys land in
         /// the native hive even from a 32-bit process; callers dispose it with using.
         /// </summary>
-        private static Microsoft.Win32.RegistryKey Hklm
+        private static RegistryKey Hklm
         {
-            get { return Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64); }
+            get { return RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64); }
         }
 
         // ---------------------------------------------------------------
@@ -126,7 +130,7 @@ namespace QROrderSetup
             using (var l = Hklm)
             using (var k = l.CreateSubKey(RegKey))
                 foreach (var kv in values)
-                    if (kv.Value is int) k.SetValue(kv.Key, kv.Value, Microsoft.Win32.RegistryValueKind.DWord);
+                    if (kv.Value is int) k.SetValue(kv.Key, kv.Value, RegistryValueKind.DWord);
                     else k.SetValue(kv.Key, kv.Value);
         }
 
@@ -234,15 +238,15 @@ namespace QROrderSetup
                 }
             }
             catch (InvalidOperationException ex)
-                when ((ex.InnerException as System.ComponentModel.Win32Exception)?.NativeErrorCode == 1060) { /* not installed -- nothing to stop */ }
+                when ((ex.InnerException as Win32Exception)?.NativeErrorCode == 1060) { /* not installed -- nothing to stop */ }
             catch (Exception ex) { log.AppendLine("stopping " + name + ": " + ex.Message); }
         }
 
-        [System.Runtime.InteropServices.DllImport("kernel32.dll", SetLastError = true)]
+        [DllImport("kernel32.dll", SetLastError = true)]
         private static extern IntPtr OpenProcess(int access, bool inherit, int pid);
-        [System.Runtime.InteropServices.DllImport("kernel32.dll", SetLastError = true, CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+        [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
         private static extern bool QueryFullProcessImageName(IntPtr h, int flags, StringBuilder name, ref int size);
-        [System.Runtime.InteropServices.DllImport("kernel32.dll")]
+        [DllImport("kernel32.dll")]
         private static extern bool CloseHandle(IntPtr h);
 
         /// <summary>
@@ -336,7 +340,7 @@ namespace QROrderSetup
                 // Up to 30 s for the rest to exit; whatever is left is then ended by pid.
                 left = AppProcesses(dir);
                 if (left.Count == 0) return;
-                System.Threading.Thread.Sleep(500);
+                Thread.Sleep(500);
             }
             foreach (var pr in left)
                 try
@@ -353,7 +357,7 @@ namespace QROrderSetup
         //  Files
         // ---------------------------------------------------------------
 
-        [System.Runtime.InteropServices.DllImport("kernel32.dll", SetLastError = true, CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+        [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
         private static extern bool MoveFileEx(string from, string to, int flags);
 
         /// <summary>
@@ -380,7 +384,7 @@ namespace QROrderSetup
                 catch (IOException) { /* held for a moment */ }
                 catch (UnauthorizedAccessException) { }
                 // Exceptions other than these two escape the loop straight to the caller.
-                System.Threading.Thread.Sleep(1000);
+                Thread.Sleep(1000);
             }
             // MOVEFILE_DELAY_UNTIL_REBOOT
             if (MoveFileEx(path, null, 4))
@@ -439,7 +443,7 @@ namespace QROrderSetup
                     else code = 0;
                 }
             }
-            catch (System.ComponentModel.Win32Exception) { code = 5; }
+            catch (Win32Exception) { code = 5; }
         }
     }
 }
