@@ -22,8 +22,8 @@ class Installer {
   /// Two uninstall entries are read, this one first. The key below belongs to the earlier
   /// installer, and its UninstallString also makes Steps remove that installer.
   /// </summary>
-  const string Uninst = "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\QR Order";
-  const string EarlierUninst = "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\{AA703727-37D9-4865-A052-4FF3C9FCD66C}_is1";
+  const string Uninst = SetupSystem.RegKey;
+  const string EarlierUninst = SetupSystem.InnoKey;
 
   public string Dir = SetupSystem.AppDir;
   public string Data = SetupSystem.DataDir;
